@@ -16,6 +16,7 @@ using UMKBCoreAPI.Interfaces;
 using SM.Measurer;
 using Microsoft.Extensions.Logging;
 using MongoDB.Driver;
+using Patient = ECPLib.Common.Patient.Models.Patient;
 
 namespace RENRILIO.ECPIntegration
 {

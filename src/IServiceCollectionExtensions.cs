@@ -1,6 +1,5 @@
 using RENRILIO.CoreLib.DI;
 using Microsoft.Extensions.DependencyInjection;
-using UMKBCoreAPI.DI;
 
 namespace RENRILIO.ECPIntegration
 {

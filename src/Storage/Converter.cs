@@ -7,7 +7,6 @@ using ECPLib.Checkup.Models;
 using ECPLib.Common.Drugs.Models;
 using ECPLib.Common.General.Models;
 using ECPLib.Common.Patient.Models;
-using ECPLib.Integration.ECP.Models;
 using MongoDB.Bson;
 using System;
 using System.Collections.Generic;
@@ -16,10 +15,8 @@ using System.Text;
 using System.Threading.Tasks;
 
 using Patient = ECPLib.Common.Patient.Models.Patient;
-using Diagnosis = ECPLib.Integration.ECP.Models.Diagnosis;
 using RENRILIO.CoreLib.Utils;
-using static RENRILIO.CoreLib.Data.Enums.Promts;
-using ECPLib.Integration.ECP.Models.External.Transferred;
+using RENRILIO.CoreLib.Data.Enums.Promts;
 
 namespace RENRILIO.ECPIntegration.Storage
 {

@@ -27,9 +27,9 @@ namespace RENRILIO.ECPIntegration.Storage
         public WarningsRepo(IUmkbApiInterface umkbAsync)
         {
             _umkbAsync = umkbAsync;
-            // The thread runs for the life of the process and is not a background thread, so it
-            // keeps the process alive until killed.
-            _clearingThread = new Thread(Clearing);
+            // The thread runs for the life of the process as a background thread, so it does not
+            // keep the process alive.
+            _clearingThread = new Thread(Clearing) { IsBackground = true };
             _clearingThread.Start();
         }
 

@@ -5,7 +5,6 @@ using System;
 using System.Threading.Tasks;
 using UMKBCoreAPI.Models.Api.Responses;
 using static RENRILIO.CoreLib.Utils.IdConverter;
-using static RENRILIO.ECPIntegration.Constants;
 
 namespace ValteVik.Genes
 {
