@@ -62,9 +62,12 @@ namespace RENRILIO.ECPIntegration.Storage
 
 
 
-        internal static async Task Convert(CheckLog checkLog, bool throwIfNeed, Guid? diagnosisHeader, List<RENRILIORecord> records, WarningsRepo repo)
+        internal static async Task Convert(CheckLog checkLog, bool throwIfNeed, Guid? diagnosisHeader, List<RENRILIORecord> allRecords, WarningsRepo repo)
         {
             var errorsBuilder = new StringBuilder();
+            // allRecords may already hold other logs' records (AddProtocols), so this log's records
+            // are gathered apart: only they decide its header's status and root.
+            var records = new List<RENRILIORecord>();
 
             var drugs = checkLog.drugs;
             var liquids = checkLog.liquids;
@@ -296,8 +299,8 @@ namespace RENRILIO.ECPIntegration.Storage
 
                 if (throwIfNeed) errorsBuilder.ThrowIfNeed();
 
-                // When a diagnosis header is given, the protocol hangs under it and every record
-                // produced so far is re-rooted to it. Warning records added above are included.
+                // When a diagnosis header is given, the protocol hangs under it and every record of
+                // this log is re-rooted to it. Warning records added above are included.
                 if (diagnosisHeader is not null)
                 {
                     header.StartId = new RENRILIOId((Guid)diagnosisHeader);
@@ -307,6 +310,8 @@ namespace RENRILIO.ECPIntegration.Storage
                         r.RootId = new RENRILIOId((Guid)diagnosisHeader);
                     }
                 }
+
+                allRecords.AddRange(records);
             }
             else
             {
