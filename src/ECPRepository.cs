@@ -654,8 +654,8 @@ namespace RENRILIO.ECPIntegration
                 }
             }
 
-            // Only doctor and clinic ids go into this list, so names are looked up for those ids
-            // alone.
+            // The doctor, clinic and department ids go into this list, so names are looked up for
+            // those ids.
             var ids = new List<ulong>();
 
             if (doctorExternalId != null)
@@ -687,6 +687,7 @@ namespace RENRILIO.ECPIntegration
                 if (departmentId.HasValue)
                 {
                     result.DepartmentId = departmentId;
+                    ids.Add(departmentId.Value);
                     // ClinicId is overwritten with the department id. The clinic name below is
                     // then looked up with that id.
                     result.ClinicId = departmentId; // Обход, т.к в кафку clinicid не идет
@@ -1082,7 +1083,7 @@ namespace RENRILIO.ECPIntegration
 
         /// <summary>
         /// Like UpsertMIS, but it also rebuilds protocols and returns them in data.Protocols. Those
-        /// protocols come from the newly converted records, not from the stored tree.
+        /// protocols come from the stored patient tree, read with its BSON.
         /// </summary>
         public async Task<MISData> UpsertMISAndGetFullPatient(MISData data)
         {
@@ -1112,7 +1113,7 @@ namespace RENRILIO.ECPIntegration
                 if (Converter.ConvertPatient(data.Patient, patid, data.DoctorId, data.ClinicId, data.DepartmentId, default, default, default, out var records))
                 {
                     var metric2 = _measurerProvider.GetHistogram($"renrilio_ecp_UpsertMISAndGetFullPatient_GetPatientMask");
-                    var patientTree = await _renriLioReader.GetPatientMask(patid, DateTime.UtcNow, false, false);
+                    var patientTree = await _renriLioReader.GetPatientMask(patid, DateTime.UtcNow, false, true);
                     metric2?.Dispose();
                     var metric3 = _measurerProvider.GetHistogram($"renrilio_ecp_UpsertMISAndGetFullPatient_ReadedProcessing");
 
@@ -1153,17 +1154,17 @@ namespace RENRILIO.ECPIntegration
                         forCancel.AddRange(patientTree.Where(r => r.HeaderId == coDiagnosis.Id).Select(h => h.Id));
                     }
 
-                    foreach (var proto in records.Where(item => item.EndId == ConverterConstants.Pharm).ToList())
+                    foreach (var proto in patientTree.Where(item => item.EndId == ConverterConstants.Pharm).ToList())
                     {
                         // Only unreplaced direct children of this protocol's header are taken,
                         // with a cancellation time in the future. Because of that, the repeal
                         // branch below never fires.
-                        var drugsRecords = records.Where(item => item.Level == 3010 && item.StartId == item.HeaderId && item.Status != RENRILIODataStatus.ReplacedPart && item.CancellationTime >= DateTime.UtcNow && item.HeaderId == proto.Id);
+                        var drugsRecords = patientTree.Where(item => item.Level == 3010 && item.StartId == item.HeaderId && item.Status != RENRILIODataStatus.ReplacedPart && item.CancellationTime >= DateTime.UtcNow && item.HeaderId == proto.Id);
                         var liqs = drugsRecords.Where(d => d.EndId == 10890069).ToList();
                         drugsRecords = drugsRecords.Where(d => d.EndId != 10890069).ToList();
-                        // Recipes are gathered from all converted records and matched to drugs by
+                        // Recipes are gathered from the whole stored tree and matched to drugs by
                         // ParentId.
-                        var receips = records.Where(d => d.EndId == ConverterConstants.PrescriptionId).ToList();
+                        var receips = patientTree.Where(d => d.EndId == ConverterConstants.PrescriptionId).ToList();
 
                         if (proto.BsonValue != null)
                         {

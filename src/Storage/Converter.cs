@@ -598,7 +598,7 @@ namespace RENRILIO.ECPIntegration.Storage
                     case "male":
                     case "man":
                     case "муж":
-                    case "мужcкой":
+                    case "мужской":
                         // 1 marks male and 2 marks female. A separate male or female parameter
                         // record is added alongside.
                         sex.ValueA = 1;

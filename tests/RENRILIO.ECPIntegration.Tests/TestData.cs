@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ECPLib.Checkup.Models;
 using ECPLib.Common.Drugs.Models;
+using ECPLib.Common.General.Models;
 using ECPLib.Common.Patient.Models;
 using RENRILIO.CoreLib.Services;
 using RENRILIO.CoreLib.Services.Interfaces;
@@ -31,6 +32,19 @@ namespace RENRILIO.ECPIntegration.Tests
             var repository = IECPRepository.CreateInstance(tarantool, "mongodb://localhost:27017", Umkb());
             return (repository, RENRILIOFactory.Create(tarantool, "mongodb://localhost:27017", false).Item1);
         }
+
+        /// <summary>
+        /// A patient with every field the conversion reads.
+        /// </summary>
+        public static Patient Patient(string miscode = "pat-1") => new()
+        {
+            miscode = miscode, name = "Ivan", firstname = "Ivan", lastname = "Petrov", fio = "Petrov Ivan",
+            sex = "м", birthdate = 631152000000, weight = 80, growth = 180, phone = "+7 900",
+            snils = "123-456-789 00", email = miscode + "@example.org",
+            disease = new() { new Concept { id = "1110025" } },
+            co_disease = new() { new Concept { id = "2220025" } },
+            allergy = new() { new Concept { id = "3330025" } }
+        };
 
         public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
