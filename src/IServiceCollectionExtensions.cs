@@ -1,5 +1,6 @@
 using RENRILIO.CoreLib.DI;
 using Microsoft.Extensions.DependencyInjection;
+using RENRILIO.ECPIntegration.Storage;
 
 namespace RENRILIO.ECPIntegration
 {
@@ -11,6 +12,8 @@ namespace RENRILIO.ECPIntegration
         public static IServiceCollection AddECP_RENRILIO(this IServiceCollection services)
         {
             services.AddRENRILIO();
+            // The warnings cache the repository needs; it takes the host's IUmkbApiInterface.
+            services.AddSingleton<WarningsRepo>();
 
             // A single ECPRepository instance is shared by all callers.
             services.AddSingleton<ECPRepository>();
