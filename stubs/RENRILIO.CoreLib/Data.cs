@@ -52,7 +52,7 @@ namespace RENRILIO.CoreLib.Data
     }
 
     /// <summary>
-    /// How a record's value and BSON are to be read.
+    /// How a record's value and BSON are to be read; nothing in this project reads it back.
     /// </summary>
     public class ParsingPromt
     {
@@ -60,20 +60,7 @@ namespace RENRILIO.CoreLib.Data
             ValueAContentType aType = ValueAContentType.Empty, ValueBContentType bType = ValueBContentType.Empty,
             ValueCContentType cType = ValueCContentType.Empty, ValueDContentType dType = ValueDContentType.Empty)
         {
-            ValueType = valueType;
-            BsonType = bsonType;
-            AType = aType;
-            BType = bType;
-            CType = cType;
-            DType = dType;
         }
-
-        public ValueContentType ValueType { get; }
-        public BsonContentType BsonType { get; }
-        public ValueAContentType AType { get; }
-        public ValueBContentType BType { get; }
-        public ValueCContentType CType { get; }
-        public ValueDContentType DType { get; }
     }
 
     /// <summary>
