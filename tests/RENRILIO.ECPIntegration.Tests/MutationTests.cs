@@ -108,12 +108,12 @@ namespace RENRILIO.ECPIntegration.Tests
         {
             var (repository, _) = TestData.NewRepository();
             var mutations = new MutationRepository(repository);
-            await repository.AddMutations(42, Set("42", "v", "a"));
+            await mutations.InsertUpdateAsync(Set("42", "v", "a"));
 
             var check = await mutations.CheckGenPassportAsync(42);
             Assert.Equal((true, "200"), (check.Result, check.Alert.Code));
             Assert.True((await mutations.CheckGenPassportAsync(420119, true)).Result);
-            Assert.False((await mutations.CheckGenPassportAsync(430119, true)).Result);
+            Assert.False((await mutations.CheckGenPassportAsync(43)).Result);
             Assert.Equal("500", (await mutations.CheckGenPassportAsync(9999, true)).Alert.Code);
         }
     }

@@ -144,7 +144,7 @@ namespace ValteVik.Genes
                     return result;
                 }
 
-                result.Result = await _repository.CheckGenPassport(patientId);
+                result.Result = await _repository.CheckGenPassport(GetUlongId((ushort)StorageUnitSIS.Genes, (uint)patientId));
                 result.Alert = new Alert();
                 result.Alert.Ok();
             }
