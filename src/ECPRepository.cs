@@ -985,7 +985,7 @@ namespace RENRILIO.ECPIntegration
 
             if (bson != null && bson.Any())
             {
-                var bsonOne = bson.Where(b => b.BsonValue != null).Select(b => b.BsonValue).First();
+                var bsonOne = bson.Where(b => b.BsonValue != null).Select(b => b.BsonValue).FirstOrDefault();
 
                 if (bsonOne != null)
                 {

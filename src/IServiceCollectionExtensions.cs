@@ -15,8 +15,9 @@ namespace RENRILIO.ECPIntegration
             // The warnings cache the repository needs; it takes the host's IUmkbApiInterface.
             services.AddSingleton<WarningsRepo>();
 
-            // A single ECPRepository instance is shared by all callers.
+            // A single ECPRepository instance is shared by all callers, also under IECPRepository.
             services.AddSingleton<ECPRepository>();
+            services.AddSingleton<IECPRepository>(provider => provider.GetRequiredService<ECPRepository>());
 
             return services;
         }

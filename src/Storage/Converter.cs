@@ -39,16 +39,15 @@ namespace RENRILIO.ECPIntegration.Storage
             var normalWarnings = warnings.Where(w => w.type.Split('_')[0].ToLower() != "interdrug")
                             .GroupBy(w => w.type.Split('_')[0], (k, v) => (k, v.ToList())).ToList();
 
-            // Interaction warnings are keyed by the sorted characters of both drug keys joined
-            // together. This makes the pair order irrelevant: keys "ba" and "dc" give "abcd"
-            // either way round.
-            var interDrugGroups = interDrugWarnings.Select(w => ((w.subjects[0].drugkey + w.subjects[1].drugkey).ToLower().ToCharArray(), w)).ToList();
+            // Interaction warnings are keyed by the sorted pair of both drug keys. This makes the
+            // pair order irrelevant: keys "ba" and "dc" give the same group either way round.
+            var interDrugGroups = interDrugWarnings.Select(w => (new[] { w.subjects[0].drugkey?.ToLower(), w.subjects[1].drugkey?.ToLower() }, w)).ToList();
 
-            interDrugGroups.ForEach(d => Array.Sort(d.Item1));
+            interDrugGroups.ForEach(d => Array.Sort(d.Item1, StringComparer.Ordinal));
 
             // Every interaction group gets the same key, "interdrug", so the repository lookup
             // later resolves them all to one record type.
-            var interdrugGrouped = interDrugGroups.GroupBy(i => new string(i.Item1), (k, v) => ("interdrug", v.Select(i => i.w).ToList()));
+            var interdrugGrouped = interDrugGroups.GroupBy(i => string.Join("\n", i.Item1), (k, v) => ("interdrug", v.Select(i => i.w).ToList()));
 
             normalWarnings.AddRange(interdrugGrouped);
 
@@ -69,8 +68,9 @@ namespace RENRILIO.ECPIntegration.Storage
             // are gathered apart: only they decide its header's status and root.
             var records = new List<RENRILIORecord>();
 
-            var drugs = checkLog.drugs;
-            var liquids = checkLog.liquids;
+            // A log may come without either list (see SetCheckLog); it then counts as empty.
+            var drugs = checkLog.drugs ?? new List<Drug>();
+            var liquids = checkLog.liquids ?? new List<Drug>();
             // Drop unedited items that already carry a protocol reference. This must run before
             // SetCheckLog, because SetCheckLog gives every item proto fields and sets edit to
             // false, so after it this filter would remove everything.
@@ -110,7 +110,7 @@ namespace RENRILIO.ECPIntegration.Storage
                 {
                     if(drug.group != null)
                     {
-                        drug.Check(errorsBuilder);
+                        var valid = drug.Check(errorsBuilder);
 
 
                         if (throwIfNeed) errorsBuilder.ThrowIfNeed();
@@ -122,6 +122,10 @@ namespace RENRILIO.ECPIntegration.Storage
                         var liq = drugs.Where(d => d.group == drug.group).ToList();
                         drugs.RemoveAll(d => d.group == drug.group);
 
+                        // An infusion that fails Check is skipped with its components, as standalone
+                        // drugs are.
+                        if (!valid) continue;
+
 
                         var liqRecords = ConvDrug(drug, patientID, doctID, clinicID, depID, head_id, dateTime);
 
@@ -129,8 +133,9 @@ namespace RENRILIO.ECPIntegration.Storage
                         var drugsrecords = new List<RENRILIORecord>();
                         foreach (var dr in liq)
                         {
-                            dr.Check(errorsBuilder);
+                            var componentValid = dr.Check(errorsBuilder);
                             if(throwIfNeed) errorsBuilder.ThrowIfNeed();
+                            if (!componentValid) continue;
 
                             // liqRecords[0] is the infusion's own drug record, because ConvDrug
                             // adds it first. Components are parented to it.

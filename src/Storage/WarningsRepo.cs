@@ -16,19 +16,21 @@ namespace RENRILIO.ECPIntegration.Storage
 {
     /// <summary>
     /// Caches warning ids looked up by code and remembers codes that had no match, so repeated
-    /// lookups skip the remote call; both maps are wiped hourly by a background thread.
+    /// lookups skip the remote call; both maps are wiped hourly by a background thread, which
+    /// stops when the repository is disposed.
     /// </summary>
-    public class WarningsRepo
+    public class WarningsRepo : IDisposable
     {
 
         private readonly IUmkbApiInterface _umkbAsync;
         private readonly Thread _clearingThread;
+        private readonly CancellationTokenSource _stopClearing = new();
 
         public WarningsRepo(IUmkbApiInterface umkbAsync)
         {
             _umkbAsync = umkbAsync;
-            // The thread runs for the life of the process as a background thread, so it does not
-            // keep the process alive.
+            // The thread runs until Dispose as a background thread, so it does not keep the
+            // process alive.
             _clearingThread = new Thread(Clearing) { IsBackground = true };
             _clearingThread.Start();
         }
@@ -89,15 +91,17 @@ namespace RENRILIO.ECPIntegration.Storage
 
         private void Clearing()
         {
-            while (true)
+            while (!_stopClearing.IsCancellationRequested)
             {
                 // Failed codes are cleared together with hits so a code added to the service later
                 // is found within an hour.
                 failedCodes.Clear();
                 cache.Clear();
-                Thread.Sleep(3600000);//1 hour
+                _stopClearing.Token.WaitHandle.WaitOne(3600000);//1 hour
 
             }
         }
+
+        public void Dispose() => _stopClearing.Cancel();
     }
 }

@@ -22,10 +22,10 @@ namespace RENRILIO.ECPIntegration.Tests
     {
         private static readonly DateTime Created = new(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-        private static async Task<List<RENRILIORecord>> Convert(CheckLog checkLog)
+        private static async Task<List<RENRILIORecord>> Convert(CheckLog checkLog, bool throwIfNeed = true)
         {
             var records = new List<RENRILIORecord>();
-            await Converter.Convert(checkLog, true, null, records, new WarningsRepo(TestData.Umkb()));
+            await Converter.Convert(checkLog, throwIfNeed, null, records, new WarningsRepo(TestData.Umkb()));
             return records;
         }
 
@@ -50,7 +50,7 @@ namespace RENRILIO.ECPIntegration.Tests
         }
 
         [Fact]
-        public async Task A_drug_or_component_id_that_is_not_a_number_fails_the_save()
+        public async Task A_drug_or_component_id_that_is_not_a_number_fails_the_save_or_is_left_out_without_throwing()
         {
             var (repository, _) = TestData.NewRepository();
             var badDrug = TestData.CheckLog();
@@ -61,6 +61,13 @@ namespace RENRILIO.ECPIntegration.Tests
             await Assert.ThrowsAsync<ConvertionFailedException>(() => repository.AddProtocol(badDrug));
             await Assert.ThrowsAsync<ConvertionFailedException>(() => repository.AddProtocol(badComponent));
             Assert.Null(await repository.GetProtocol(badDrug.id));
+
+            var badInfusion = TestData.CheckLog();
+            badInfusion.liquids[0].id = "drip";
+            Assert.Equal(new[] { "d1", "d2" }, (await Convert(badInfusion, false)).Where(r => r.Level == 3010).Select(r => r.TextValue).OrderBy(k => k));
+            badComponent = TestData.CheckLog();
+            badComponent.drugs[2].id = "drip";
+            Assert.Equal(new[] { "d1", "d2", "l1" }, (await Convert(badComponent, false)).Where(r => r.Level == 3010).Select(r => r.TextValue).OrderBy(k => k));
         }
 
         [Fact]
@@ -101,7 +108,7 @@ namespace RENRILIO.ECPIntegration.Tests
         }
 
         [Fact]
-        public void ProcessWarnings_groups_an_interdrug_pair_in_either_order_and_drops_interdrug_warnings_without_two_subjects()
+        public void ProcessWarnings_groups_each_interdrug_pair_in_either_order_and_drops_interdrug_warnings_without_two_subjects()
         {
             Warning Interdrug(double value, params string[] keys) => new()
             {
@@ -111,6 +118,7 @@ namespace RENRILIO.ECPIntegration.Tests
             {
                 Interdrug(0.3, "ab", "cd"),
                 Interdrug(0.9, "cd", "ab"),
+                Interdrug(0.5, "ac", "bd"),
                 Interdrug(1, "ab", "cd", "ef"),
                 Interdrug(1, "ab"),
                 new() { type = "dose_high", value = 0.2, subjects = new() },
@@ -119,7 +127,7 @@ namespace RENRILIO.ECPIntegration.Tests
 
             var processed = Converter.ProcessWarnings(warnings);
 
-            Assert.Equal(new[] { ("dose", 0.4), ("interdrug", 0.9) }, processed.Select(p => (p.Item1, p.Item2.value)).OrderBy(p => p.Item1));
+            Assert.Equal(new[] { ("dose", 0.4), ("interdrug", 0.5), ("interdrug", 0.9) }, processed.Select(p => (p.Item1, p.Item2.value)).OrderBy(p => p));
         }
     }
 }

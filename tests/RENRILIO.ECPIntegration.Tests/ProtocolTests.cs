@@ -33,6 +33,14 @@ namespace RENRILIO.ECPIntegration.Tests
             Assert.Equal(new[] { "120000026", "230000026", "340000026" }, saved.drugs.Select(d => d.id).OrderBy(i => i));
             Assert.Equal("10890069", Assert.Single(saved.liquids).id);
             Assert.Equal("11190119", saved.patientid);
+
+            var withoutLists = TestData.CheckLog();
+            withoutLists.liquids = null;
+            await repository.AddProtocol(withoutLists);
+            Assert.Equal(3, (await repository.GetProtocol(withoutLists.id)).drugs.Count);
+            withoutLists.drugs = null;
+            await repository.AddProtocol(withoutLists);
+            Assert.Empty((await repository.GetProtocol(withoutLists.id)).drugs);
         }
 
         [Fact]

@@ -8,13 +8,14 @@ namespace RENRILIO.ECPIntegration.Tests
     public class ServiceCollectionTests
     {
         [Fact]
-        public async Task AddECP_RENRILIO_gives_a_working_ECPRepository()
+        public async Task AddECP_RENRILIO_gives_one_working_ECPRepository_under_its_interface_too()
         {
             var services = new ServiceCollection();
             services.AddSingleton<IUmkbApiInterface>(TestData.Umkb());
             services.AddECP_RENRILIO();
             using var provider = services.BuildServiceProvider();
-            var repository = provider.GetRequiredService<ECPRepository>();
+            var repository = provider.GetRequiredService<IECPRepository>();
+            Assert.Same(provider.GetRequiredService<ECPRepository>(), repository);
 
             var saved = await repository.UpsertPatient(TestData.Patient(), 7, 20120, "Dr House");
 
